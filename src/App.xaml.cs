@@ -8,7 +8,6 @@ using jaltavex.Sources.Views;
 using WinRT;
 using System.Web;
 using WinUIEx;
-using jaltavex.Sources.ViewModels;
 using Microsoft.Toolkit.Uwp.Notifications;
 using System.Windows;
 using jaltavex.Sources.Utils;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using jaltavex.Sources.Datas;
 using jaltavex.Sources.Logic;
 using jaltavex.Sources.Utils;
-using jaltavex.Sources.ViewModels;
 using Windows.ApplicationModel;
 using Windows.Security.Authentication.Web.Core;
 
