@@ -89,7 +89,7 @@ namespace jaltavex
                     Logger.Instance.Debug(this, $"OnLaunched StartupTask: {((IStartupTaskActivatedEventArgs)activatedArgs.Data).TaskId}");
 
                     if (((IStartupTaskActivatedEventArgs)activatedArgs.Data).TaskId == "StartupTaskID")
-                        startMimimized = MyUtils.ReadSettingAsBool("SartMinimized") ?? false;
+                        startMimimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
                 }
             }
 
