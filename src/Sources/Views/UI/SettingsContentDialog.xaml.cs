@@ -273,7 +273,7 @@ namespace jaltavex.Sources.Views.UI {
 
 			// The origin is written before the service URL. If the second write fails, the origin
 			// is already saved and the URL is not.
-			if (!MyUtils.AddUpdateAppSettings("clientOrigin", newClientOrigin)) {
+			if (!MyUtils.AddUpdateAppSettings("ClientOrigin", newClientOrigin)) {
 				this.ErrorInfoBar.Message = "Error while saving settings (CODE 1).";
 				this.ErrorInfoBar.Severity = Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error;
 				this.ErrorInfoBar.IsClosable = true;
