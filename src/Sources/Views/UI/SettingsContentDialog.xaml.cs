@@ -323,7 +323,7 @@ namespace jaltavex.Sources.Views.UI {
 
 		private void OpenLog(bool file) {
 
-			System.Diagnostics.Process process = new System.Diagnostics.Process();
+			using System.Diagnostics.Process process = new System.Diagnostics.Process();
 			// UseShellExecute must be true so the shell opens the path with its associated program
 			// or in Explorer. With false, .NET tries to run the path as an executable.
 			System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo(file ? Logger.GetLogFilePath() : Logger.GetLogPath()) {
