@@ -62,7 +62,7 @@ namespace jaltavex
             // carry the protocol URI and the startup task kind.
             var activatedArgs = AppInstance.GetCurrent().GetActivatedEventArgs();
 
-            bool startMimimized = false;
+            bool startMinimized = false;
 
             Uri? urlProtocol = null;
 
@@ -84,12 +84,12 @@ namespace jaltavex
                 if (activatedArgs.Data is IStartupTaskActivatedEventArgs)
                 {
                     // A start-minimized setting is honored only for startup-task launches; every
-                    // other launch leaves startMimimized false and shows the window.
-                    startMimimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
+                    // other launch leaves startMinimized false and shows the window.
+                    startMinimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
                     Logger.Instance.Debug(this, $"OnLaunched StartupTask: {((IStartupTaskActivatedEventArgs)activatedArgs.Data).TaskId}");
 
                     if (((IStartupTaskActivatedEventArgs)activatedArgs.Data).TaskId == "StartupTaskID")
-                        startMimimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
+                        startMinimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
                 }
             }
 
@@ -119,7 +119,7 @@ namespace jaltavex
 
             MyUtils.DisplayAllSettings(MyUtils.GetAppVersion());
 
-            Logger.Instance.Debug(this, $"OnLaunched initializing MainWindow... StartMinimized[{startMimimized}]");
+            Logger.Instance.Debug(this, $"OnLaunched initializing MainWindow... StartMinimized[{startMinimized}]");
             // Subscribed only in the main instance, since redirected activations land here.
             AppInstance.GetCurrent().Activated += App_Activated;
             _mainWindow = new MainWindow(urlProtocol)
@@ -179,7 +179,7 @@ namespace jaltavex
                         if (last_w_maximized.HasValue && last_w_maximized.Value == true)
                         {
                             _mainWindow.Move((int)last_w_left!.Value, (int)last_w_top!.Value);
-                            if (!startMimimized)
+                            if (!startMinimized)
                                 _mainWindow.Maximize();
                         }
                         else
@@ -197,11 +197,11 @@ namespace jaltavex
                         // Stored so that later launches without a valid rectangle still open
                         // maximized.
                         MyUtils.AddUpdateAppSettings("w_maximized", true);
-                        if (!startMimimized)
+                        if (!startMinimized)
                             _mainWindow.Maximize();
                     }
                 }
-                else if (last_w_maximized.HasValue && last_w_maximized.Value == true && !startMimimized)
+                else if (last_w_maximized.HasValue && last_w_maximized.Value == true && !startMinimized)
                 {
                     // No saved rectangle but a saved maximized flag. If some values exist and none
                     // of these branches match, the window keeps its default placement.
@@ -214,7 +214,7 @@ namespace jaltavex
                     Logger.Instance.Debug(this, "OnLaunched: Seems like the first launch of the application.");
 
                     MyUtils.AddUpdateAppSettings("w_maximized", true);
-                    if (!startMimimized)
+                    if (!startMinimized)
                         _mainWindow.Maximize();
                 }
             }
@@ -227,7 +227,7 @@ namespace jaltavex
             // Activated first so the window exists; when starting minimized it is hidden right
             // after, and the process keeps running.
             _mainWindow.Activate();
-            if(startMimimized)
+            if(startMinimized)
             {
                 _mainWindow.Hide();
             }
