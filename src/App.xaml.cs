@@ -81,14 +81,14 @@ namespace jaltavex
             {
                 Console.WriteLine("OnLaunched: StartupTask");
 
-                if (activatedArgs.Data is IStartupTaskActivatedEventArgs)
+                if (activatedArgs.Data is IStartupTaskActivatedEventArgs eventArgs)
                 {
                     // A start-minimized setting is honored only for startup-task launches; every
                     // other launch leaves startMinimized false and shows the window.
                     startMinimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
-                    Logger.Instance.Debug(this, $"OnLaunched StartupTask: {((IStartupTaskActivatedEventArgs)activatedArgs.Data).TaskId}");
+                    Logger.Instance.Debug(this, $"OnLaunched StartupTask: {eventArgs.TaskId}");
 
-                    if (((IStartupTaskActivatedEventArgs)activatedArgs.Data).TaskId == "StartupTaskID")
+                    if (eventArgs.TaskId == "StartupTaskID")
                         startMinimized = MyUtils.ReadSettingAsBool("StartMinimized") ?? false;
                 }
             }
