@@ -317,7 +317,7 @@ namespace jaltavex.Sources.Views.UI {
 			OpenLog(true);
 		}
 
-		private void OpenLogButton_Click2(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) {
+		private void OpenLogFolderButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) {
 			OpenLog(false);
 		}
 
